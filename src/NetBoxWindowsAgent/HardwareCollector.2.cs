@@ -16,6 +16,41 @@ internal sealed record DiskInfo(
     [property: JsonPropertyName("serial")] string Serial,
     [property: JsonPropertyName("size")] ulong SizeBytes);
 
+internal sealed record NetworkInfo(
+    [property: JsonPropertyName("description")] string Description,
+    [property: JsonPropertyName("mac")] string Mac,
+    [property: JsonPropertyName("ips")] IReadOnlyList<string> Ips);
+
+/// <summary>
+/// One IP-enabled adapter configuration. Name is the connection name of its physical adapter, ""
+/// when there is none; the speed is in bits per second.
+/// </summary>
+internal sealed record NicInfo(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("description")] string Description,
+    [property: JsonPropertyName("mac")] string Mac,
+    [property: JsonPropertyName("ips")] IReadOnlyList<string> Ips,
+    [property: JsonPropertyName("subnets")] IReadOnlyList<string> Subnets,
+    [property: JsonPropertyName("gateways")] IReadOnlyList<string> Gateways,
+    [property: JsonPropertyName("dhcp")] bool Dhcp,
+    [property: JsonPropertyName("physical")] bool Physical,
+    [property: JsonPropertyName("speed")] ulong Speed);
+
+/// <summary>
+/// One memory module; the size is in bytes.
+/// </summary>
+internal sealed record MemoryInfo(
+    [property: JsonPropertyName("bank")] string Bank,
+    [property: JsonPropertyName("manufacturer")] string Manufacturer,
+    [property: JsonPropertyName("part_number")] string PartNumber,
+    [property: JsonPropertyName("serial")] string Serial,
+    [property: JsonPropertyName("size")] ulong SizeBytes);
+
+internal sealed record SoftwareInfo(
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("version")] string Version,
+    [property: JsonPropertyName("publisher")] string Publisher);
+
 /// <summary>
 /// Init-only snapshot returned by the collector delegate. Strings default to "" and lists to empty
 /// arrays, so unset fields serialize as empty values rather than null.
