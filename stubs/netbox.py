@@ -59,11 +59,13 @@ class Handler(BaseHTTPRequestHandler):
         if route is None:
             return
         items, key, query = route
-        if key is not None:
-            self.answer(200, items[key]) if key in items else self.answer(404, {"detail": "Not found."})
-            return
-        results = [item for item in items.values() if all(matches(item, k, v) for k, v in query.items())]
-        self.answer(200, {"count": len(results), "results": results})
+        if key is not None and key not in items:
+            self.answer(404, {"detail": "Not found."})
+        elif key is not None:
+            self.answer(200, items[key])
+        else:
+            results = [item for item in items.values() if all(matches(item, k, v) for k, v in query.items())]
+            self.answer(200, {"count": len(results), "results": results})
 
     def do_POST(self):
         route = self.route()
