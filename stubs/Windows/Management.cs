@@ -64,7 +64,6 @@ internal static class WindowsMachine
         var path = Environment.GetEnvironmentVariable("WINDOWS_STUB") is { Length: > 0 } file
             ? file
             : Path.Combine(AppContext.BaseDirectory, "windows.json");
-        using var document = JsonDocument.Parse(File.ReadAllText(path));
-        return document.RootElement.GetProperty(part).Clone();
+        return JsonElement.Parse(File.ReadAllText(path)).GetProperty(part);
     }
 }
