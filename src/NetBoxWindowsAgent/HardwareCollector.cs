@@ -158,13 +158,14 @@ internal static class HardwareCollector
     private static ManagementBaseObject? FirstOrDefault(string cls, params string[] fields) => Query(cls, fields).FirstOrDefault();
 
     /// <summary>
-    /// This runs lazily, and the searcher is disposed when enumeration ends or is abandoned, for
-    /// example after First.
+    /// This runs lazily, and the searcher and its results are disposed when enumeration ends or is
+    /// abandoned, for example after First.
     /// </summary>
     private static IEnumerable<ManagementBaseObject> Query(string cls, params string[] fields)
     {
         using var searcher = new ManagementObjectSearcher("SELECT " + string.Join(',', fields) + " FROM " + cls);
-        foreach (ManagementBaseObject item in searcher.Get())
+        using var results = searcher.Get();
+        foreach (ManagementBaseObject item in results)
         {
             yield return item;
         }

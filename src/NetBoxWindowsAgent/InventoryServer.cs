@@ -92,10 +92,12 @@ internal sealed class InventoryServer
                 var header = $"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bodyBytes.Length}\r\n"
                     + "Cache-Control: no-store\r\nConnection: close\r\n\r\n";
 
-                await stream.WriteAsync(Encoding.ASCII.GetBytes(header));
-                await stream.WriteAsync(bodyBytes);
+                // Async writes ignore SendTimeout, so the answer gets a deadline of its own.
+                using var sendTimeout = new CancellationTokenSource(client.SendTimeout);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(header), sendTimeout.Token);
+                await stream.WriteAsync(bodyBytes, sendTimeout.Token);
             }
-            catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException)
+            catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or OperationCanceledException)
             {
             }
         }
@@ -240,16 +242,18 @@ internal sealed class InventoryServer
 
     /// <summary>
     /// Reads only the request head and ignores any body. Returns null if no blank line arrives
-    /// within 8192 bytes or before the peer closes.
+    /// within 8192 bytes or before the peer closes. Async reads ignore ReceiveTimeout, so the whole
+    /// head must arrive within it, else the read is cancelled.
     /// </summary>
     private static async Task<(string Method, string Target, Dictionary<string, string> Headers)?> ReadRequest(NetworkStream stream)
     {
         var buffer = new byte[8192];
         var length = 0;
+        using var timeout = new CancellationTokenSource(stream.ReadTimeout);
 
         while (length < buffer.Length)
         {
-            var read = await stream.ReadAsync(buffer.AsMemory(length));
+            var read = await stream.ReadAsync(buffer.AsMemory(length), timeout.Token);
 
             if (read == 0)
             {

@@ -9,11 +9,13 @@ namespace System.Management;
 
 internal sealed class ManagementObjectSearcher(string query) : IDisposable
 {
+    public ManagementObjectCollection Get() => [.. Instances()];
+
     /// <summary>
     /// Yields each instance of the queried class with only the selected properties; a class that
     /// the file lacks yields none.
     /// </summary>
-    public IEnumerable<ManagementBaseObject> Get()
+    private IEnumerable<ManagementBaseObject> Instances()
     {
         var match = Regex.Match(query, @"^SELECT (.+) FROM (\w+)$", RegexOptions.IgnoreCase);
         var fields = match.Groups[1].Value.Split(',', StringSplitOptions.TrimEntries);
@@ -44,6 +46,13 @@ internal sealed class ManagementObjectSearcher(string query) : IDisposable
         _ => null,
     };
 
+    public void Dispose()
+    {
+    }
+}
+
+internal sealed class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
+{
     public void Dispose()
     {
     }

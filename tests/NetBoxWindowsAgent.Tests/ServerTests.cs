@@ -42,6 +42,12 @@ public sealed class ServerTests
         Assert.Equal(405, (await Send(port, "POST /v1/info HTTP/1.1\r\n\r\n")).Status);
         Assert.Equal(404, (await Send(port, Get("/v1/other"))).Status);
 
+        // A client that sends half a head and stays idle is closed after the 10 s receive timeout.
+        using var idle = new TcpClient();
+        await idle.ConnectAsync(IPAddress.Loopback, port);
+        await idle.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET /v1/info HTTP/1.1\r\n"));
+        Assert.Equal("", await new StreamReader(idle.GetStream()).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(20)));
+
         using var stopOther = Start(out var other, "10.0.0.0/8");
         // The refused client is answered before it sends anything.
         Assert.Equal(403, (await Send(other, "")).Status);
