@@ -1,8 +1,4 @@
-using System.Management;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Win32;
 
 namespace NetBoxWindowsAgent;
 
