@@ -19,7 +19,7 @@ internal class Program
             }
             if (args.Contains("--version"))
             {
-                Console.WriteLine("0.2.1");
+                Console.WriteLine(AgentConfig.Version);
                 return 0;
             }
 
@@ -73,9 +73,8 @@ internal class Program
             Console.WriteLine($"Collected: {hardware.Hostname}, {hardware.Manufacturer} {hardware.Model}, S/N {hardware.Serial}");
 
             using var client = new NetBoxClient(config);
-            // Item1 is the device id and Item2 the asset id.
             var result = await new SyncService(client, config).Sync(hardware, dryRun);
-            Console.WriteLine(dryRun ? "Dry run successful; nothing was written." : $"Synchronized: device #{result.Item1}, asset #{result.Item2}");
+            Console.WriteLine(dryRun ? "Dry run successful; nothing was written." : $"Synchronized: device #{result.Device}, asset #{result.Asset}");
             return 0;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
@@ -107,7 +106,7 @@ internal class Program
 
     internal static void ValidateConfig(AgentConfig config)
     {
-        if (config.Mode is not ("netbox" or "listen" or "both"))
+        if (config.Mode is not (AgentConfig.ModeNetBox or AgentConfig.ModeListen or AgentConfig.ModeBoth))
         {
             throw new InvalidOperationException("mode must be \"netbox\", \"listen\" or \"both\".");
         }
