@@ -20,51 +20,50 @@ internal static class HardwareCollector
         var enclosure = FirstOrDefault("Win32_SystemEnclosure", "ChassisTypes");
         var processors = Query("Win32_Processor", "Name", "NumberOfCores").ToList();
         var disks = Query("Win32_DiskDrive", "DeviceID", "Model", "SerialNumber", "Size")
-            .Select(x => new DiskInfo(S(x, "DeviceID"), S(x, "Model"), S(x, "SerialNumber"), U(x, "Size")))
+            .Select(x => new DiskInfo(Text(x, "DeviceID"), Text(x, "Model"), Text(x, "SerialNumber"), Number(x, "Size")))
             .ToList();
         var networks = Query("Win32_NetworkAdapterConfiguration", "Description", "MACAddress", "IPAddress")
             .Where(x => x["MACAddress"] != null)
-            .Select(x => new NetworkInfo(S(x, "Description"), S(x, "MACAddress"),
+            .Select(x => new NetworkInfo(Text(x, "Description"), Text(x, "MACAddress"),
                 Strings(x, "IPAddress").Where(ip => !ip.StartsWith("169.254.")).ToList()))
             .ToList();
         var memory = Query("Win32_PhysicalMemory", "BankLabel", "DeviceLocator", "Manufacturer",
                            "PartNumber", "SerialNumber", "Capacity")
             .Select(x => new MemoryInfo(
-                string.IsNullOrWhiteSpace(S(x, "BankLabel")) ? S(x, "DeviceLocator") : S(x, "BankLabel"),
-                S(x, "Manufacturer"), S(x, "PartNumber"), S(x, "SerialNumber"), U(x, "Capacity")))
+                string.IsNullOrWhiteSpace(Text(x, "BankLabel")) ? Text(x, "DeviceLocator") : Text(x, "BankLabel"),
+                Text(x, "Manufacturer"), Text(x, "PartNumber"), Text(x, "SerialNumber"), Number(x, "Capacity")))
             .ToList();
 
-        var hardware = new HardwareInfo
+        return new HardwareInfo
         {
             Hostname = Environment.MachineName,
-            Domain = S(system, "Domain"),
+            Domain = Text(system, "Domain"),
             PartOfDomain = system["PartOfDomain"] is bool part && part,
-            Manufacturer = S(system, "Manufacturer"),
-            Model = S(system, "Model"),
-            ProductName = S(product, "Name"),
-            ProductVersion = S(product, "Version"),
-            Serial = S(bios, "SerialNumber"),
-            Uuid = S(product, "UUID"),
-            BiosVersion = S(bios, "SMBIOSBIOSVersion"),
+            Manufacturer = Text(system, "Manufacturer"),
+            Model = Text(system, "Model"),
+            ProductName = Text(product, "Name"),
+            ProductVersion = Text(product, "Version"),
+            Serial = Text(bios, "SerialNumber"),
+            Uuid = Text(product, "UUID"),
+            BiosVersion = Text(bios, "SMBIOSBIOSVersion"),
             Chassis = enclosure?["ChassisTypes"] is ushort[] chassis ? chassis.Select(t => (int)t).ToList() : [],
-            User = S(system, "UserName"),
-            WindowsCaption = S(os, "Caption"),
-            WindowsVersion = S(os, "Version"),
-            WindowsBuild = S(os, "BuildNumber"),
+            User = Text(system, "UserName"),
+            WindowsCaption = Text(os, "Caption"),
+            WindowsVersion = Text(os, "Version"),
+            WindowsBuild = Text(os, "BuildNumber"),
             WindowsDisplayVersion = RegistryString(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion"),
-            Architecture = S(os, "OSArchitecture"),
-            Installed = CimDate(S(os, "InstallDate")),
-            LastBoot = CimDate(S(os, "LastBootUpTime")),
-            Processor = processors.Count > 0 ? S(processors[0], "Name") : "",
-            Cores = processors.Sum(p => (int)U(p, "NumberOfCores")),
-            MemoryBytes = U(system, "TotalPhysicalMemory"),
+            Architecture = Text(os, "OSArchitecture"),
+            Installed = CimDate(Text(os, "InstallDate")),
+            LastBoot = CimDate(Text(os, "LastBootUpTime")),
+            Processor = processors.Count > 0 ? Text(processors[0], "Name") : "",
+            Cores = processors.Sum(p => (int)Number(p, "NumberOfCores")),
+            MemoryBytes = Number(system, "TotalPhysicalMemory"),
             Disks = disks,
             Networks = networks,
             Nics = CollectNics(),
             MemoryModules = memory,
             Software = collectSoftware ? CollectSoftware(maxSoftwareEntries) : [],
         };
-        return hardware;
     }
 
     private static IReadOnlyList<NicInfo> CollectNics()
@@ -73,7 +72,7 @@ internal static class HardwareCollector
         // InterfaceIndex, and the first one wins.
         var adapters = Query("Win32_NetworkAdapter", "InterfaceIndex", "PhysicalAdapter", "NetConnectionID", "Speed")
             .Where(x => x["PhysicalAdapter"] is bool physical && physical)
-            .GroupBy(x => U(x, "InterfaceIndex"))
+            .GroupBy(x => Number(x, "InterfaceIndex"))
             .ToDictionary(g => g.Key, g => g.First());
         var list = new List<NicInfo>();
         foreach (var configuration in Query("Win32_NetworkAdapterConfiguration",
@@ -85,17 +84,17 @@ internal static class HardwareCollector
             }
             // A configuration with no matching physical adapter is still listed, with an empty
             // connection name, physical set to false and speed 0.
-            adapters.TryGetValue(U(configuration, "InterfaceIndex"), out var adapter);
+            adapters.TryGetValue(Number(configuration, "InterfaceIndex"), out var adapter);
             list.Add(new NicInfo(
-                adapter == null ? "" : S(adapter, "NetConnectionID"),
-                S(configuration, "Description"),
-                S(configuration, "MACAddress"),
+                adapter == null ? "" : Text(adapter, "NetConnectionID"),
+                Text(configuration, "Description"),
+                Text(configuration, "MACAddress"),
                 Strings(configuration, "IPAddress"),
                 Strings(configuration, "IPSubnet"),
                 Strings(configuration, "DefaultIPGateway"),
                 configuration["DHCPEnabled"] is bool dhcp && dhcp,
                 adapter != null,
-                adapter == null ? 0 : U(adapter, "Speed")));
+                adapter == null ? 0 : Number(adapter, "Speed")));
         }
         return list;
     }
@@ -171,14 +170,14 @@ internal static class HardwareCollector
         }
     }
 
-    private static string S(ManagementBaseObject x, string key) => Convert.ToString(x[key])?.Trim() ?? "";
+    private static string Text(ManagementBaseObject item, string key) => Convert.ToString(item[key])?.Trim() ?? "";
     /// <summary>
     /// A missing or non-numeric value gives 0.
     /// </summary>
-    private static ulong U(ManagementBaseObject x, string key) => ulong.TryParse(Convert.ToString(x[key]), out var v) ? v : 0;
+    private static ulong Number(ManagementBaseObject item, string key) => ulong.TryParse(Convert.ToString(item[key]), out var v) ? v : 0;
     /// <summary>
     /// A missing or non-array value gives an empty list, and blank entries are removed.
     /// </summary>
-    private static List<string> Strings(ManagementBaseObject x, string key) =>
-        (x[key] as string[] ?? []).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+    private static List<string> Strings(ManagementBaseObject item, string key) =>
+        (item[key] as string[] ?? []).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
 }
